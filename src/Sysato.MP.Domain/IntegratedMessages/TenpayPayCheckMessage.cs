@@ -1,0 +1,7 @@
+namespace Sysato.MP.Domain.IntegratedMessages
+{
+    public class TenpayPayCheckMessage
+    {
+        public string Code { get; set; }
+    }
+}
